@@ -10,7 +10,7 @@ namespace QuaraNo.Cms.MonitorExecution
     {
         protected int runCounter = 0;
 
-        protected virtual ConcurrentBag<Handle> Handles { get; } = new ConcurrentBag<Handle>();
+        protected virtual ConcurrentDictionary<int, Handle> Handles { get; } = new ConcurrentDictionary<int, Handle>();
 
         public virtual void Register(CmsMonitorExecutionTask task)
         {
@@ -23,20 +23,20 @@ namespace QuaraNo.Cms.MonitorExecution
                 Identifier = task.Settings.Identifier,
                 Source = task.Settings.Source ?? "Unknown"
             };
-            Handles.Add(handle);
+            Handles[handle.RunID.Value] = handle;
         }
         public virtual void UpdateState(CmsMonitorExecutionTask task)
         {
             // Matched by reference, so a task object passed to Execute twice resolves to its first
             // handle.
-            var handle = Handles.FirstOrDefault(h => h.Task == task);
+            var handle = Handles.Values.FirstOrDefault(h => h.Task == task);
             if (handle != null) {
                 handle.State = task.State; 
             }
         }
         public virtual void Unregister(CmsMonitorExecutionTask task)
         {
-            var handle = Handles.FirstOrDefault(h => h.Task == task);
+            var handle = Handles.Values.FirstOrDefault(h => h.Task == task);
             if (handle != null) {
                 handle.Finished = DateTime.Now;
                 handle.State = task.State;
@@ -53,17 +53,15 @@ namespace QuaraNo.Cms.MonitorExecution
             DateTime cutoff = DateTime.Now.AddHours(-4);
 
             Handle? hanldeToRemove = null;
-            foreach (Handle handle in Handles.Where(h => {
+            foreach (Handle handle in Handles.Values.Where(h => {
                 if (h.Task == null && h.Finished != null) {
                     return h.Finished < cutoff;
                 }
             
                 return false;
             })) {
-                // TryTake removes an arbitrary bag item, not necessarily this handle, so a run can
-                // drop a different entry than the one matched.
                 hanldeToRemove = handle;
-                 Handles.TryTake(out hanldeToRemove);
+                 Handles.TryRemove(handle.RunID.Value, out hanldeToRemove);
             }
 
         }
@@ -73,10 +71,9 @@ namespace QuaraNo.Cms.MonitorExecution
             Cleanup();
 
             List<CmsMonitorExecutionModel> models = new List<CmsMonitorExecutionModel>();
-            var handleList = Handles.ToList();
-            // The second OrderBy replaces the first ordering, so the list is sorted only by start
-            // time, newest first.
-            var handles = handleList.OrderBy(h => h.Task != null ? 1 : 0).OrderByDescending(h =>h.Started);
+            var handleList = Handles.Values.ToList();
+            // Finished runs come before running ones, each group newest first.
+            var handles = handleList.OrderBy(h => h.Task != null ? 1 : 0).ThenByDescending(h =>h.Started);
             foreach (var handle in handles)
             {
                 models.Add(new CmsMonitorExecutionModel()
