@@ -196,7 +196,7 @@ namespace QuaraNo.Cms.MonitorExecution
             {
                 // A failing error callback is only logged, so callback faults never escape
                 // Execute.
-                Logger?.LogError(ex.Message, ex);
+                Logger?.LogError(ex, "{Message}", ex.Message);
             }
         }
     }
