@@ -101,8 +101,6 @@ namespace QuaraNo.Cms.MonitorExecution
         }
         protected virtual MonitorExecutionState HandleExecute(CmsMonitorExecutionTask executionTask, ICmsMonitorLogger logger)
         {
-            var settings = executionTask.Settings;
-            var identifier = executionTask.Settings.Identifier;
             try
             {
                 HandleAction(executionTask, logger);
