@@ -52,7 +52,6 @@ namespace QuaraNo.Cms.MonitorExecution
             // removed.
             DateTime cutoff = DateTime.Now.AddHours(-4);
 
-            Handle? hanldeToRemove = null;
             foreach (Handle handle in Handles.Values.Where(h => {
                 if (h.Task == null && h.Finished != null) {
                     return h.Finished < cutoff;
@@ -60,8 +59,7 @@ namespace QuaraNo.Cms.MonitorExecution
             
                 return false;
             })) {
-                hanldeToRemove = handle;
-                 Handles.TryRemove(handle.RunID.Value, out hanldeToRemove);
+                 Handles.TryRemove(handle.RunID.Value, out _);
             }
 
         }
