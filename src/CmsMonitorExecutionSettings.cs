@@ -16,7 +16,7 @@ namespace QuaraNo.Cms.MonitorExecution
         /// </summary>
         public TimeSpan MaxExecutionTime { get; set; } = Timeout.InfiniteTimeSpan;
         /// <summary>
-        /// Not read by the execution code shown here.
+        /// Not read by the execution code.
         /// </summary>
         public bool? UniqueExecution { get; set; }
         public CancellationToken? CancellationToken { get; set; }
